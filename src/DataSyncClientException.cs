@@ -10,7 +10,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
-using MP2005Globals;
 
 #endregion
 

@@ -5,7 +5,6 @@
  * text; only key values go through parameters.
  */
 using QuaneRen.MP2003.Globals;
-using QuaneRen.MP2003.DataManager;
 using QuaneRen.MP2003.DataProviders;
 
 namespace QuaneRen.MP2003.SyncService.DataSyncClient
