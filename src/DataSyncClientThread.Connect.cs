@@ -14,8 +14,9 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 	public partial class DataSyncClientThread
 	{
 		/// <summary>
-		/// The proxy connects on its first call, so an unreachable server shows in the calls that
-		/// follow; here only a missing or malformed address fails, which leaves isOnline false.
+		/// The proxy connects on its first call, so the server is asked whether it runs before the
+		/// client counts as connected; a missing address, an unreachable server or no reply within
+		/// replyTimeout leaves isOnline false.
 		/// </summary>
 		private void ConnectToServer()
 		{
@@ -48,6 +49,9 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 				srvFinishWriting = new FinishWritingDelegate(serverWriteStream.FinishWriting);
 				srvWriteRecords = new WriteRecordsDelegate(serverWriteStream.WriteRecords);
 
+				bool isSyncRun;
+				if (!SrvIsSyncRun(out isSyncRun))
+					ThrowReplyTimeout();
 				isOnline = true;
 				Globals.Log.Write(CultureStrings.Connected, Globals.Log.MessageType.MESSAGE, MPLogInfoHolder.GetLogInfo(MsgCommon));
 			}

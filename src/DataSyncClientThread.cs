@@ -2277,7 +2277,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 		{
 			try
 			{
-				SrvSetClientStatus(CultureStrings.Error2 + err.Message);
+				SrvSetClientStatus(string.Format(CultureStrings.Error2, err.Message));
 			}
 			catch ( Exception) {} // Заглушим ошибку в сетевом обмене. 
 		}
