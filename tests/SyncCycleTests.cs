@@ -10,22 +10,18 @@ namespace DataSyncClient.Tests
 {
 	public class SyncCycleTests
 	{
-		const string Sales = "create table Sales (ID int primary key, Amount int, SyncUpdateNum int not null default 0);";
-		const string Items = "create table Items (ID int primary key, Name text, SyncUpdateNum int not null default 0);";
+		const string Sales = SyncRun.Sales;
+		const string Items = SyncRun.Items;
 
 		[Fact]
 		public void CycleSendsUnsentRowsInPacketsAndMarksThemSent()
 		{
-			using (SyncRun run = new SyncRun(Sales + "insert into DataSyncDirs values ('Sales', 0, 1, 0);" +
-				"insert into Sales values (1, 10, 0); insert into Sales values (2, 20, 0); insert into Sales values (3, 30, 0);" +
-				"insert into Sales values (4, 40, 0); insert into Sales values (5, 50, 0); insert into Sales values (6, 60, 1);", Sales))
+			using (SyncRun run = new SyncRun(SyncRun.SalesToSend + "insert into Sales values (6, 60, 1);", Sales))
 			{
-				RecordingServer server = new RecordingServer(run.ServerDb);
-				run.StartServer(server);
 				run.Params[DBConst.PacketSize] = 1000;
 				Assert.Contains("EndCycle True", run.RunCycles(1));
 
-				Assert.Equal(new[] { 2, 2, 1 }, server.Packets);
+				Assert.Equal(new[] { 2, 2, 1 }, run.Server.Packets);
 				Assert.Equal(0, TestDb.Query(run.ClientDb, "select * from Sales where SyncUpdateNum<>1").Rows.Count);
 				Assert.Equal(150, Convert.ToInt32(TestDb.Query(run.ServerDb, "select sum(Amount) as S from Sales").Rows[0]["S"]));
 			}
@@ -34,11 +30,8 @@ namespace DataSyncClient.Tests
 		[Fact]
 		public void CycleReceivesRowsAboveLocalUpdateNumOnce()
 		{
-			using (SyncRun run = new SyncRun(Items + "insert into DataSyncDirs values ('Items', 1, 1, 4); insert into Items values (1, 'local', 2);",
-				Items + "insert into DataSyncDirs values ('Items', 1, 1, 7); insert into Items values (1, 'srv', 3); insert into Items values (2, 'srv', 4);" +
-				"insert into Items values (3, 'srv', 5); insert into Items values (4, 'srv', 6); insert into Items values (5, 'srv', 7);"))
+			using (SyncRun run = new SyncRun(SyncRun.ItemsToReceive, SyncRun.ItemsOnServer))
 			{
-				run.StartServer();
 				Assert.Equal(new[] { "NewData True", "EndRecieveData True", "EndCycle True", "NewData False", "EndCycle True" }, run.RunCycles(2).GetRange(0, 5));
 
 				DataTable items = TestDb.Query(run.ClientDb, "select * from Items order by ID");
@@ -55,7 +48,6 @@ namespace DataSyncClient.Tests
 			{
 				List<KeyValuePair<int, bool>> licences = null;
 				run.Client.LicUpdated += (s, e) => licences = e.LicInfoList;
-				run.StartServer();
 				run.RunCycles(1);
 
 				DataTable info = TestDb.Query(run.ClientDb, "select * from ClientInfo");
@@ -75,15 +67,13 @@ namespace DataSyncClient.Tests
 			{
 				MPLogInfoHolder.LogParam.SystemID = 42;
 				MPLogInfoHolder.LogParam.SAreaID = 3;
-				RecordingServer server = new RecordingServer(run.ServerDb);
-				run.StartServer(server);
 				run.RunCycles(1);
 
-				Assert.Equal("42", server.ClientID);
-				Assert.Equal("POS1", server.ClientInfo[SyncConst.ClientInfo.SystemName]);
-				Assert.Equal("7", server.ClientInfo[SyncConst.ClientInfo.SalesAreaRequest]);
-				Assert.Equal(new Hashtable { { 1, 2 } }, server.ClientInfo[SyncConst.ClientInfo.LicNumConnections]);
-				Assert.True(server.IsClientRegistered("42", "3", Environment.MachineName));
+				Assert.Equal("42", run.Server.ClientID);
+				Assert.Equal("POS1", run.Server.ClientInfo[SyncConst.ClientInfo.SystemName]);
+				Assert.Equal("7", run.Server.ClientInfo[SyncConst.ClientInfo.SalesAreaRequest]);
+				Assert.Equal(new Hashtable { { 1, 2 } }, run.Server.ClientInfo[SyncConst.ClientInfo.LicNumConnections]);
+				Assert.True(run.Server.IsClientRegistered("42", "3", Environment.MachineName));
 			}
 		}
 
@@ -92,7 +82,8 @@ namespace DataSyncClient.Tests
 		{
 			using (SyncRun run = new SyncRun("", ""))
 			{
-				Assert.Equal("EndCycle False", run.RunCycles(1).FindLast(e => e.StartsWith("EndCycle")));
+				run.Client.Run(run.Params);
+				Assert.Equal("EndCycle False", run.WaitCycles(1).FindLast(e => e.StartsWith("EndCycle")));
 				run.StartServer();
 				for (int n = 2; run.WaitCycles(n).FindLast(e => e.StartsWith("EndCycle")) != "EndCycle True"; n++) {}
 			}

@@ -98,7 +98,7 @@ namespace Stubs
 				clientInfo[SyncConst.ClientInfo.SystemType]);
 		}
 
-		public void UnRegClient()
+		public virtual void UnRegClient()
 		{
 			Print("client {0} unregistered", clientID);
 			clientID = null;
@@ -139,7 +139,7 @@ namespace Stubs
 		/// The server's clock in ticks, the client's Locked, WaitUpdates and blocking flags from
 		/// ClientInfo, the timings from DataSyncConfig; no licence date, processing unlicensed.
 		/// </summary>
-		public Hashtable Ping(Hashtable clientInfo)
+		public virtual Hashtable Ping(Hashtable clientInfo)
 		{
 			Hashtable reply = new Hashtable();
 			reply[SyncConst.ClientInfo.ServerUtcTime] = DateTime.UtcNow.Ticks.ToString();
