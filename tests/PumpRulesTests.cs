@@ -6,6 +6,8 @@ using System.Threading;
 using QuaneRen.MP2003.Globals;
 using QuaneRen.MP2003.SyncService.DataManager;
 using QuaneRen.MP2003.SyncService.DataSync;
+using QuaneRen.MP2003.SyncService.DataSyncClient;
+using QuaneRen.Globals;
 using Xunit;
 
 namespace DataSyncClient.Tests
@@ -167,6 +169,7 @@ namespace DataSyncClient.Tests
 			{
 				Assert.Equal("EndCycle False", run.RunCycles(1).FindLast(e => e.StartsWith("EndCycle")));
 				Assert.True(((IMPDataPumpInfo)run.Client).LastTransFailed);
+				Assert.Contains(NotifyService.Messages, m => m is DataSyncClientException);
 				Assert.Equal(1, run.CountRows(run.ClientDb, "select * from Items"));
 			}
 		}
