@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using Mono.Data.Sqlite;
 using QuaneRen.MP2003.Globals;
@@ -210,19 +211,19 @@ namespace QuaneRen.MP2003.DataProviders
 
 			DataColumn[] key = GetDirSchema(tableName).PrimaryKey;
 			QueryParamCollection par = new QueryParamCollection();
-			string names = "", values = "", sets = "", keyNames = "";
+			List<string> names = new List<string>(), keyNames = new List<string>(), sets = new List<string>();
 			foreach (DataColumn col in rows[0].Table.Columns)
 			{
 				par.Add(new QueryParam(tableName, col.ColumnName, col.ColumnName));
-				names += (names.Length > 0 ? "," : "") + col.ColumnName;
-				values += (values.Length > 0 ? "," : "") + QueryParam.ParamsPref + col.ColumnName;
+				names.Add(col.ColumnName);
 				if (Array.Exists(key, k => string.Compare(k.ColumnName, col.ColumnName, true) == 0))
-					keyNames += (keyNames.Length > 0 ? "," : "") + col.ColumnName;
+					keyNames.Add(col.ColumnName);
 				else if (ignoredFields == null || !ignoredFields.ContainsKey(col.ColumnName))
-					sets += (sets.Length > 0 ? "," : "") + string.Format("{0}=excluded.{0}", col.ColumnName);
+					sets.Add(string.Format("{0}=excluded.{0}", col.ColumnName));
 			}
-			PrepQuery query = new PrepQuery(string.Format("insert into {0} ({1}) values ({2}) on conflict ({3}) do {4}",
-				tableName, names, values, keyNames, sets.Length > 0 ? "update set " + sets : "nothing"), par);
+			PrepQuery query = new PrepQuery(string.Format("insert into {0} ({1}) values ({2}{3}) on conflict ({4}) do {5}",
+				tableName, string.Join(",", names), QueryParam.ParamsPref, string.Join("," + QueryParam.ParamsPref, names),
+				string.Join(",", keyNames), sets.Count > 0 ? "update set " + string.Join(",", sets) : "nothing"), par);
 
 			foreach (DataRow row in rows)
 			{
@@ -243,11 +244,13 @@ namespace QuaneRen.MP2003.DataProviders
 		}
 
 		/// <summary>
-		/// Fills a table with the primary key of the queried table; maxRecCount 0 reads every row.
+		/// Fills a table with the primary key of the queried table, then disposes the command;
+		/// maxRecCount 0 reads every row.
 		/// </summary>
 		private static DataTable Fill(SqliteCommand cmd, int maxRecCount)
 		{
 			DataTable result = new DataTable();
+			using (cmd)
 			using (SqliteDataAdapter adapter = new SqliteDataAdapter(cmd))
 			{
 				adapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
