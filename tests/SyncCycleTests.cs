@@ -11,7 +11,6 @@ namespace DataSyncClient.Tests
 	public class SyncCycleTests
 	{
 		const string Sales = SyncRun.Sales;
-		const string Items = SyncRun.Items;
 
 		[Fact]
 		public void CycleSendsUnsentRowsInPacketsAndMarksThemSent()
@@ -22,7 +21,7 @@ namespace DataSyncClient.Tests
 				Assert.Contains("EndCycle True", run.RunCycles(1));
 
 				Assert.Equal(new[] { 2, 2, 1 }, run.Server.Packets);
-				Assert.Equal(0, TestDb.Query(run.ClientDb, "select * from Sales where SyncUpdateNum<>1").Rows.Count);
+				Assert.Equal(0, run.CountRows(run.ClientDb, "select * from Sales where SyncUpdateNum<>1"));
 				Assert.Equal(150, Convert.ToInt32(TestDb.Query(run.ServerDb, "select sum(Amount) as S from Sales").Rows[0]["S"]));
 			}
 		}
@@ -55,7 +54,7 @@ namespace DataSyncClient.Tests
 				Assert.Equal("1", info.Rows.Find("Locked")["Value"]);
 				Assert.Equal("3", info.Rows.Find("WaitUpdates")["Value"]);
 				Assert.Equal(DBNull.Value, info.Rows.Find("LicExpiredDate")["Value"]);
-				Assert.Equal(4, TestDb.Query(run.ClientDb, "select * from DataSyncConfig where Name in ('PingTime', 'DataQuant', 'ReplyTimeout', 'ErrorBlockingTime')").Rows.Count);
+				Assert.Equal(4, run.CountRows(run.ClientDb, "select * from DataSyncConfig where Name in ('PingTime', 'DataQuant', 'ReplyTimeout', 'ErrorBlockingTime')"));
 				Assert.Equal(new[] { new KeyValuePair<int, bool>(10, false) }, licences);
 			}
 		}
