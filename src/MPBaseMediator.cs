@@ -245,7 +245,8 @@ namespace QuaneRen.MP2003.DataProviders
 
 		/// <summary>
 		/// Fills a table with the primary key of the queried table, then disposes the command;
-		/// maxRecCount 0 reads every row.
+		/// maxRecCount 0 reads every row. The provider types a column declared REAL as float, so
+		/// such a column is read as the double that SQLite stores.
 		/// </summary>
 		private static DataTable Fill(SqliteCommand cmd, int maxRecCount)
 		{
@@ -253,13 +254,25 @@ namespace QuaneRen.MP2003.DataProviders
 			using (cmd)
 			using (SqliteDataAdapter adapter = new SqliteDataAdapter(cmd))
 			{
-				adapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
 				try
 				{
-					if (maxRecCount > 0)
-						adapter.Fill(0, maxRecCount, result);
-					else
-						adapter.Fill(result);
+					adapter.FillSchema(result, SchemaType.Source);
+					foreach (DataColumn col in result.Columns)
+						if (col.DataType == typeof(float))
+							col.DataType = typeof(double);
+					using (SqliteDataReader reader = cmd.ExecuteReader())
+						for (int count = 0; (maxRecCount == 0 || count < maxRecCount) && reader.Read(); count++)
+						{
+							object[] values = new object[reader.FieldCount];
+							for (int i = 0; i < values.Length; i++)
+							{
+								// As in the adapter's fill, a column of no declared type takes the first row's type.
+								if (count == 0 && result.Columns[i].DataType == typeof(object))
+									result.Columns[i].DataType = reader.GetFieldType(i);
+								values[i] = reader.GetFieldType(i) == typeof(float) && !reader.IsDBNull(i) ? reader.GetDouble(i) : reader.GetValue(i);
+							}
+							result.LoadDataRow(values, true);
+						}
 				}
 				catch (SqliteException err)
 				{

@@ -7,7 +7,7 @@ namespace DataSyncClient.Tests
 {
 	public class MPBaseMediatorTests
 	{
-		const string Items = "create table Items (ID int, Shop int, Name text, Price int, SyncUpdateNum int, primary key (ID, Shop));" +
+		const string Items = "create table Items (ID int, Shop int, Name text, Price real, SyncUpdateNum int, primary key (ID, Shop));" +
 			"insert into Items values (1, 1, 'tea', 10, 0); insert into Items values (2, 1, 'cake', 20, 0); insert into Items values (3, 1, 'milk', 30, 0);";
 
 		[Fact]
@@ -40,7 +40,7 @@ namespace DataSyncClient.Tests
 				row["Name"] = "new";
 				row["Price"] = 99;
 			}
-			packet.Rows.Add(4, 1, "juice", 40, 5);
+			packet.Rows.Add(4, 1, "juice", 99.9, 5);
 
 			db.OpenWriteStream(packet.Clone());
 			Assert.Equal(3, db.WriteRecords(packet, new Hashtable { { "Price", null } }));
@@ -48,9 +48,9 @@ namespace DataSyncClient.Tests
 
 			DataTable stored = db.GetDir("Items", null, "ID", "", false);
 			db.Close();
-			Assert.Equal(new object[] { 1, 1, "new", 10, 0 }, stored.Rows[0].ItemArray);
-			Assert.Equal(new object[] { 3, 1, "milk", 30, 0 }, stored.Rows[2].ItemArray);
-			Assert.Equal(new object[] { 4, 1, "juice", 40, 5 }, stored.Rows[3].ItemArray);
+			Assert.Equal(new object[] { 1, 1, "new", 10d, 0 }, stored.Rows[0].ItemArray);
+			Assert.Equal(new object[] { 3, 1, "milk", 30d, 0 }, stored.Rows[2].ItemArray);
+			Assert.Equal(new object[] { 4, 1, "juice", 99.9, 5 }, stored.Rows[3].ItemArray);
 		}
 
 		[Fact]
