@@ -2695,24 +2695,6 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 				{
 					try
 					{
-						// hwclock --systohc copies the current system time to the hardware clock.
-						// It is started before the new time is set, and neither process is waited
-						// for.
-						var hw = new System.Diagnostics.ProcessStartInfo("hwclock", "--systohc");
-						hw.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-						hw.RedirectStandardOutput = true;
-						hw.LoadUserProfile = true;
-						hw.UseShellExecute = false;
-						hw.CreateNoWindow = true;
-						System.Diagnostics.Process.Start(hw);
-					}
-					catch (Exception err)
-					{
-						Globals.Log.Write(err, this);
-					}
-
-					try
-					{
 						var now = DateTime.Now;
 						// timedatectl is given local time, so the UTC value is shifted by the
 						// current offset. Example: at UTC+3 the delta is 3 hours, and a server
@@ -2724,7 +2706,24 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 						time.LoadUserProfile = true;
 						time.UseShellExecute = false;
 						time.CreateNoWindow = true;
-						System.Diagnostics.Process.Start(time);
+						System.Diagnostics.Process.Start(time).WaitForExit();
+					}
+					catch (Exception err)
+					{
+						Globals.Log.Write(err, this);
+					}
+
+					try
+					{
+						// hwclock --systohc copies the current system time to the hardware clock,
+						// so it is started once timedatectl has set the new time.
+						var hw = new System.Diagnostics.ProcessStartInfo("hwclock", "--systohc");
+						hw.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+						hw.RedirectStandardOutput = true;
+						hw.LoadUserProfile = true;
+						hw.UseShellExecute = false;
+						hw.CreateNoWindow = true;
+						System.Diagnostics.Process.Start(hw);
 					}
 					catch (Exception err)
 					{

@@ -169,8 +169,9 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 		/// <returns></returns>
 		public RoleType GetRoleType()
 		{
-			// Reads the role from the worker, not from the cached roleType field.
-			return clientThread.GetRoleType();
+			// Reads the role from the worker once Run has made one, and the cached roleType field
+			// before that.
+			return clientThread != null ? clientThread.GetRoleType() : roleType;
 		}
 
 		/// <summary>
