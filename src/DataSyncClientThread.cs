@@ -855,14 +855,14 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 				PrepQuery markAsReadQuery = GetMarkAsReadQuery(dir);
 
 
-				foreach (DataRow lastRow in dir.Rows)
+				foreach (DataRow row in dir.Rows)
 				{
 					// Only the primary-key parameters are refreshed for each row; the query and
 					// its parameter collection are built once for the whole packet.
 					for (int i = 0; i < dir.PrimaryKey.Length; i++)					
 					{
 						DataColumn primaryCol = dir.PrimaryKey[i];
-						markAsReadQuery.Parameters.SetValue(primaryCol.ColumnName, lastRow[primaryCol]);
+						markAsReadQuery.Parameters.SetValue(primaryCol.ColumnName, row[primaryCol]);
 					}
 
 					dbCommandExecuter.ExecuteNonQuery(markAsReadQuery);
@@ -1003,7 +1003,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 
 							// Получаем от сервера данные обо всех Dirs,
 							// которые нужно обновить на этом хосте
-							DateTime sendStartTime = DateTime.Now;
+							DateTime startTime = DateTime.Now;
 
 							// The DataSyncDirs table itself gets no start log line; the "received"
 							// line below is written for every directory.
@@ -1026,10 +1026,10 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 							// requested again next cycle.
 							SetSyncUpdateNum(dirName, remoteUpdateNum);
 
-							TimeSpan execTime = DateTime.Now - sendStartTime;
-							string message1 = String.Format(CultureStrings.DirReceived,dirName,
+							TimeSpan execTime = DateTime.Now - startTime;
+							string receivedMessage = String.Format(CultureStrings.DirReceived,dirName,
 									execTime.Hours, execTime.Minutes, execTime.Seconds, packetCount);
-							Globals.Log.Write(message1, Globals.Log.MessageType.Transfer,
+							Globals.Log.Write(receivedMessage, Globals.Log.MessageType.Transfer,
 								MPLogInfoHolder.GetLogInfo(MsgCommon));
 
 							// packetCount here is the number of records written, as returned by
@@ -1080,7 +1080,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 				if (localDataBase.InTransaction())
 					localDataBase.EndTransaction(false);
 
-				DataTable severTransfer = null;
+				DataTable serverTransfer = null;
 
 				string transType = "";
 				// Only the BackAccountTrans table passes its TransType column, in the ordering
@@ -1101,7 +1101,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 				if (!SrvOpenReadStream(dirName, condition, 
 										 transType,
 										salesArea,
-										false, out severTransfer))
+										false, out serverTransfer))
 					ThrowReplyTimeout();
 
 				bool Eof = false;
@@ -1129,7 +1129,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 
 					// Откроем локальный поток записи
 					// requires: localWriteDataSource exists
-					localWriteStream.OpenWriteStream(severTransfer);
+					localWriteStream.OpenWriteStream(serverTransfer);
 
 					//записываем полученные записи в локальную
 					//директорию
@@ -1166,10 +1166,10 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 			// The table is returned as read; eof is the server's end flag from the same call.
 			DataTable result = null;
 
-			// okLast switches later attempts from reading a new packet to fetching the last one
+			// refetchLast switches later attempts from reading a new packet to fetching the last one
 			// again. It is set after a read times out or a socket breaks, so a packet whose
 			// request failed is fetched again rather than replaced by a fresh read.
-			bool okLast = false;
+			bool refetchLast = false;
 			int numReconnect = 0;
 
 			inTransaction = true;
@@ -1211,7 +1211,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 					// Re-fetch path: a timeout retries the same call after errorSleepTime and
 					// aborts once the counter passes maxNumReconnect; on eof the server read
 					// stream is finished.
-					if (okLast)
+					if (refetchLast)
 					{
 						if (!SrvGetLastRecords(out eof, out result)) 
 						{
@@ -1242,7 +1242,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 					}
 
 					//приходится перечитывать
-					okLast = true;
+					refetchLast = true;
 					// Timeouts on both paths share one counter, so with maxNumReconnect 3 the
 					// fifth failed attempt in total ends the cycle.
 					Sleep(errorSleepTime);
@@ -1259,7 +1259,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 					isLostConnect = true;
 					// A broken socket also switches to re-fetching, whichever call was in
 					// progress.
-					okLast = true;
+					refetchLast = true;
 					Sleep(errorSleepTime);
 					if (numReconnect > maxNumReconnect) // Если попыток связи нет, то выходим из программы
 						throw new AbortException();
@@ -2264,8 +2264,8 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 		/// </summary>
 		private void Sleep(int time)
 		{
-			DateTime start = DateTime.UtcNow + new TimeSpan(0, 0, 0, 0, time);
-			while (!isTerminated && DateTime.UtcNow < start)
+			DateTime endWait = DateTime.UtcNow + new TimeSpan(0, 0, 0, 0, time);
+			while (!isTerminated && DateTime.UtcNow < endWait)
 				Thread.Sleep(50);
 		}
 
@@ -2356,14 +2356,14 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 				SyncConst.DelFlagField
 				);
 
-			DataTable modif = cmd.GetDir(sql);
+			DataTable actionFields = cmd.GetDir(sql);
 
-			foreach (DataRow fmr in modif.Rows)
+			foreach (DataRow fieldRow in actionFields.Rows)
 			{
-				string fieldName = Convert.ToString(fmr[SyncConst.SAMgrActionFields.FieldName]);
+				string fieldName = Convert.ToString(fieldRow[SyncConst.SAMgrActionFields.FieldName]);
 				if(String.Compare(fieldName, SyncConst.UpdateNumField, true) == 0)
 					continue;
-				ignoredFields[fmr[SyncConst.SAMgrActionFields.FieldName]] = null;
+				ignoredFields[fieldRow[SyncConst.SAMgrActionFields.FieldName]] = null;
 			}
 			return ignoredFields;
 		}
@@ -2687,9 +2687,9 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 			}
 
 			/// <summary>
-			/// Ping passes the server's UTC time here, whatever the parameter name says.
+			/// Ping passes the server's UTC time here.
 			/// </summary>
-			public void SetUtcTime(DateTime localDateTime)
+			public void SetUtcTime(DateTime utcDateTime)
 			{
 				if (Environment.OSVersion.Platform == PlatformID.Unix)
 				{
@@ -2700,7 +2700,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 						// current offset. Example: at UTC+3 the delta is 3 hours, and a server
 						// time of 12:00:00 UTC is passed as 15:00:00 on the same date.
 						var delta = (now - now.ToUniversalTime()).TotalHours;
-						var time = new System.Diagnostics.ProcessStartInfo("timedatectl", String.Format("set-time '{0}'", localDateTime.AddHours(delta).ToString("yyyy-MM-dd HH:mm:ss")));
+						var time = new System.Diagnostics.ProcessStartInfo("timedatectl", String.Format("set-time '{0}'", utcDateTime.AddHours(delta).ToString("yyyy-MM-dd HH:mm:ss")));
 						time.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 						time.RedirectStandardOutput = true;
 						time.LoadUserProfile = true;
@@ -2732,7 +2732,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 				}
 				else
 				{
-					var time = CreateSystemTime(localDateTime);
+					var time = CreateSystemTime(utcDateTime);
 					SetSystemTime(ref time);
 				}
 			}
