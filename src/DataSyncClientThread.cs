@@ -576,7 +576,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 			// dirOpened records whether the server write stream is open. It is opened once for the
 			// first non-empty packet and finished once, at the end or on error.
 			bool dirOpened = false, eof = false;
-			int numRecords = 0, packetCount = 0;
+			int numRecords = 0, sentRecords = 0;
 			int packetNumber = 0;
 
 			// Local reading and any open local transaction are ended first, so packet reads and
@@ -662,7 +662,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 					// short one that ends the loop.
 					if (dirOpened)
 					{
-						packetCount += tableSource.Rows.Count;
+						sentRecords += tableSource.Rows.Count;
 						OnInfoChanged(string.Format(CultureStrings.DirSending, dirName, numRecords));
 						// requires: tableSource(and all rows) exists
 						SendRecordsToServer(tableSource);
@@ -696,13 +696,11 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 				}
 				if (dirOpened)
 				{
-					// packetCount sums rows, not packets, and that row total is what the log line
-					// reports.
-					if (packetCount > 0 && !SkipLogTransferInfo(dirName))
+					if (sentRecords > 0 && !SkipLogTransferInfo(dirName))
 					{// Синхронизация SalesArea не портит LastTransferTime и LastOnlineUtcTime
 						TimeSpan execTime = DateTime.Now - startTime;
 						Globals.Log.Write( string.Format(CultureStrings.DirSent,
-										dirName, execTime.Hours, execTime.Minutes, execTime.Seconds, packetCount),
+										dirName, execTime.Hours, execTime.Minutes, execTime.Seconds, sentRecords),
 										Globals.Log.MessageType.Transfer,
 										MPLogInfoHolder.GetLogInfo(MsgCommon));
 					}
@@ -1020,7 +1018,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 							int localUpdateNum = Convert.ToInt32( dirForUpdate[dirName] );
 							int remoteUpdateNum = Convert.ToInt32( syncDirsRow[SyncConst.DataSyncDirs.UpdateNum] );
 
-							int packetCount = ReceiveDirFromServer(dirName, localUpdateNum, remoteUpdateNum);
+							int numRecords = ReceiveDirFromServer(dirName, localUpdateNum, remoteUpdateNum);
 							// The new number is stored only after all packets were written. A
 							// failure in between leaves the old number, so the whole range is
 							// requested again next cycle.
@@ -1028,14 +1026,13 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 
 							TimeSpan execTime = DateTime.Now - startTime;
 							string receivedMessage = String.Format(CultureStrings.DirReceived,dirName,
-									execTime.Hours, execTime.Minutes, execTime.Seconds, packetCount);
+									execTime.Hours, execTime.Minutes, execTime.Seconds, numRecords);
 							Globals.Log.Write(receivedMessage, Globals.Log.MessageType.Transfer,
 								MPLogInfoHolder.GetLogInfo(MsgCommon));
 
-							// packetCount here is the number of records written, as returned by
-							// ReceiveDirFromServer.
-							if (packetCount > 0)
-								OnDirUpdated(dirName, packetCount);
+							// ReceiveDirFromServer returns the number of records written.
+							if (numRecords > 0)
+								OnDirUpdated(dirName, numRecords);
 							break; // Синхронизация прошла без ошибок. Можно выходить
 
 						}
@@ -1106,7 +1103,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 
 				bool Eof = false;
 				int numRecord = 0;
-				int packetCount = 0;
+				int receivedRecords = 0;
 
 				// Fields named by active sales-area manager actions for this directory are left
 				// out of the local write.
@@ -1117,10 +1114,10 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 					//считываем с сервера порцию записей
 					DataTable srcTable = ReceiveRecordsFromServer(out Eof);
 
-					// packetCount sums received rows for the progress message, while numRecord
+					// receivedRecords sums received rows for the progress message, while numRecord
 					// sums the rows the local stream reports as written.
-					packetCount += srcTable.Rows.Count;
-					OnInfoChanged(string.Format( CultureStrings.DirReceiving, dirName, packetCount)); 
+					receivedRecords += srcTable.Rows.Count;
+					OnInfoChanged(string.Format( CultureStrings.DirReceiving, dirName, receivedRecords)); 
 
 					// For each packet, the local write stream is opened, written and finished
 					// inside its own transaction, so a packet is either fully applied or rolled
