@@ -1756,8 +1756,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 			// posted before Run are not kept.
 			if (!IsRunning)
 			{
-				string mess = CultureStrings.ErrPostCommand;
-				Globals.Log.Write(mess, Globals.Log.MessageType.Warning,
+				Globals.Log.Write(CultureStrings.ErrPostCommand, Globals.Log.MessageType.Warning,
 								MPLogInfoHolder.GetLogInfo( WrnCommon));
 				return;
 			}

@@ -156,8 +156,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 			// Once a worker exists, the command is passed to it whether or not it is running.
 			if (clientThread == null)
 			{
-				string msg = CultureStrings.ErrPostCommand;
-				Log.Write(msg, Log.MessageType.WARNING, null);
+				Log.Write(CultureStrings.ErrPostCommand, Log.MessageType.WARNING, null);
 				return;
 			}
 			clientThread.PostCommand(cmdParam);

@@ -37,8 +37,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 				(int)LogEventCodes.CashDesk.CashDeskMax,
 				(int)LogEventCodes.DocManager.ProcessingMin,
 				(int)LogEventCodes.DocManager.ProcessingMax);
-			PrepQuery query = new PrepQuery(sql, paramList);
-			return query;
+			return new PrepQuery(sql, paramList);
 		}
 
 		/// <summary>
@@ -55,8 +54,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 			string sql = string.Format("select * from {0} where {1}=0",
 				dirName,
 				SyncConst.UpdateNumField);
-			PrepQuery query = new PrepQuery(sql, paramList);
-			return query;
+			return new PrepQuery(sql, paramList);
 		}
 
         public static PrepQuery GetMarkAsReadQuery(System.Data.DataTable dirSchema)
@@ -84,8 +82,7 @@ namespace QuaneRen.MP2003.SyncService.DataSyncClient
 					sql += " and ";
 				}
 			}
-			PrepQuery query = new PrepQuery(sql, paramList);
-			return query;
+			return new PrepQuery(sql, paramList);
 		}
     }
 }
